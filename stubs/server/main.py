@@ -32,7 +32,7 @@ class Handler(BaseHTTPRequestHandler):
                 self.reply(200, json.dumps({"pid": os.getpid()}))
             else:
                 self.reply(403, json.dumps({"error": "forbidden"}))
-        elif self.path.split("#")[0] in ("/", "/index.html"):
+        elif self.path == "/":
             self.reply(200, "<!doctype html><html><head><meta charset=\"utf-8\"><title>%s</title></head>"
                             "<body><h1>%s</h1></body></html>" % (TITLE, TITLE), "text/html")
         else:
