@@ -71,8 +71,8 @@ sealed class Install : IDisposable {
     }
 
     /// <summary>Waits until the launcher.log in data (default: Data) holds text count times.</summary>
-    public string WaitFor(string text, int count = 1, string data = null, int seconds = 60) {
-        for (Stopwatch sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < seconds; Thread.Sleep(200)) {
+    public string WaitFor(string text, int count = 1, string data = null) {
+        for (Stopwatch sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < 60; Thread.Sleep(200)) {
             string log = Log(data);
             if (log.Split(text).Length > count) return log;
         }
@@ -85,8 +85,8 @@ sealed class Install : IDisposable {
         return text.Length > 3000 ? text[^3000..] : text;
     }
 
-    public int ServerPid(string data = null) =>
-        JsonDocument.Parse(File.ReadAllText(Path.Combine(data ?? Data, "runtime.json"))).RootElement.GetProperty("pid").GetInt32();
+    public int ServerPid() =>
+        JsonDocument.Parse(File.ReadAllText(Path.Combine(Data, "runtime.json"))).RootElement.GetProperty("pid").GetInt32();
 
     /// <summary>The chrome.exe stand-in's browser process of this install.</summary>
     public int BrowserPid() {
@@ -131,7 +131,11 @@ sealed class Install : IDisposable {
 
     public void Dispose() {
         // Again while a launcher could still restart a server it sees die.
-        for (int round = 0; round < 5 && Running().Length > 0; round++) foreach (int pid in Running()) Kill(pid);
+        for (int round = 0; round < 5; round++) {
+            int[] pids = Running();
+            if (pids.Length == 0) break;
+            foreach (int pid in pids) Kill(pid);
+        }
         try { Directory.Delete(Dir, true); } catch (IOException) {} catch (UnauthorizedAccessException) {}
     }
 }
