@@ -833,7 +833,8 @@ class ElysiumLauncher {
     /// Copies stdout and stderr into server.log on two background threads, stamping each line and
     /// tagging it out or err. Draining both pipes keeps the child from stalling on a full pipe
     /// buffer. The file opens in append mode with read and write sharing, and one lock keeps lines
-    /// from the two threads apart. If the file can't be opened, lines are still read and dropped.
+    /// from the two threads apart; the file is closed when both pipes end. If the file can't be
+    /// opened, lines are still read and dropped.
     /// </summary>
     static void PumpServerLog(Process proc) {
         if (proc == null) return;
@@ -847,6 +848,7 @@ class ElysiumLauncher {
             writer = null;
         }
         object writeLock = new object();
+        int open = 2;
         Action<StreamReader, string> pump = (reader, tag) => {
             try {
                 string line;
@@ -861,9 +863,13 @@ class ElysiumLauncher {
                     } catch {}
                 }
             } catch {}
+            // The second pump to end closes the log file.
+            if (System.Threading.Interlocked.Decrement(ref open) == 0 && writer != null) {
+                lock (writeLock) { try { writer.Dispose(); } catch {} }
+            }
         };
         // Background threads don't keep the launcher alive after Main returns; each pump ends when
-        // its pipe reaches end of stream.
+        // its pipe reaches end of stream, and the file is closed once both have ended.
         System.Threading.Thread outThread = new System.Threading.Thread(() => pump(proc.StandardOutput, "out"));
         System.Threading.Thread errThread = new System.Threading.Thread(() => pump(proc.StandardError, "err"));
         outThread.IsBackground = true;
